@@ -103,6 +103,21 @@ namespace talnenix.EasyTutu
         #region メソッド定義
 
         /// <summary>
+        /// 画面を初期化しレジストリからインストール先を読込む
+        /// </summary>
+        public MainWindow()
+        {
+            InitializeComponent();
+            // 実行ファイルと同じ場所にJavaフォルダがあればインストール用の配布物
+            isModeInstall = Directory.Exists(string.Format(@"{0}\Java", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)));
+            // 修正パッチのデータは同梱していない
+            originalPatches = new PatchData[0];
+            updatedPatches = new PatchData[0];
+            loadRegistoryInfo();
+            checkInputInfo();
+        }
+
+        /// <summary>
         /// INIファイル読込API
         /// </summary>
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
