@@ -254,9 +254,9 @@ namespace talnenix.EasyTutu
         protected bool checkSJIS(string udt)
         {
             // Matches any run of characters outside printable ASCII and the half-width katakana
-            // range. The method returns true when at least one such character is present.
+            // range. The method returns true when no such character is present.
             Regex reg = new Regex(@"[^ -\~｡-ﾟ]+");
-            return reg.IsMatch(udt);
+            return !reg.IsMatch(udt);
         }
 
         /// <summary>
@@ -434,12 +434,12 @@ namespace talnenix.EasyTutu
                     // After a false line, missing sources are accepted at load time.
                     if (errorMode == ErrorMode.Abort)
                     {
-                        if (cmds[0].StartsWith(@"alp") && !Directory.Exists(cmds[1]))
+                        if (cmds[0] != @"rep" && !Directory.Exists(cmds[1]))
                         {
                             worker.ReportProgress(0, string.Format(@"ティアシートを格納するディレクトリ""{0}""が参照できません。", cmds[1]) + Environment.NewLine);
                             result = false;
                         }
-                        else if (!cmds[0].StartsWith(@"alp") && !File.Exists(cmds[1]))
+                        else if (cmds[0] == @"rep" && !File.Exists(cmds[1]))
                         {
                             worker.ReportProgress(0, string.Format(@"ファイル""{0}""が参照できません。", cmds[1]) + Environment.NewLine);
                             result = false;
