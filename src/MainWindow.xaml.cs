@@ -495,7 +495,7 @@ namespace talnenix.EasyTutu
             // extractArchives can replay the error-mode switches at the same points in the
             // sequence.
             commands = (String[])fileList.ToArray(typeof(String));
-            if (commands == null)
+            if (commands.GetLength(0) == 0)
             {
                 worker.ReportProgress(0, "コマンドファイルに参照可能な項目がありませんでした。処理を中止します。" + Environment.NewLine);
                 result = false;
@@ -1149,17 +1149,37 @@ namespace talnenix.EasyTutu
 
             // Each step runs only if every earlier one succeeded: load, copy, settings file,
             // extraction, then, for update only, patch and related files. Cancellation is checked
-            // only between steps.
+            // only between steps, and a pending cancel marks the run as cancelled.
             bool result = loadCommandFile(worker);
-            if (worker.CancellationPending) return;
+            if (worker.CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             if (result) result = executeCommands(worker);
-            if (worker.CancellationPending) return;
+            if (worker.CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             if (result) result = writeIniInfo(worker);
-            if (worker.CancellationPending) return;
+            if (worker.CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             if (result) result = extractArchives(worker);
-            if (worker.CancellationPending) return;
+            if (worker.CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             if (result && workMode == WorkMode.Update) result = applyPatchToJar(worker);
-            if (worker.CancellationPending) return;
+            if (worker.CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             // A failed related-file copy is logged but does not change the final result.
             if (result && workMode == WorkMode.Update && isCopyLicense) copyLicenseFiles(worker);
             e.Result = result;
@@ -1186,11 +1206,16 @@ namespace talnenix.EasyTutu
         /// <param name="e"></param>
         private void tExec_WorkCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Cancelled must be tested before Result, because reading Result of a cancelled run
-            // throws.
+            // Cancelled and Error must be tested before Result, because reading Result of a
+            // cancelled or failed run throws.
             if (e.Cancelled)
             {
                 richTextBox1.AppendText(Environment.NewLine + "中断されました" + Environment.NewLine);
+                richTextBox1.ScrollToEnd();
+            }
+            else if (e.Error != null)
+            {
+                richTextBox1.AppendText(Environment.NewLine + string.Format("失敗：{0}", e.Error.Message) + Environment.NewLine);
                 richTextBox1.ScrollToEnd();
             }
             else if ((bool)e.Result == true)
