@@ -905,7 +905,7 @@ namespace talnenix.EasyTutu
             tExec.ProgressChanged += new ProgressChangedEventHandler(tExec_ProgressChanged);
             tExec.RunWorkerCompleted += new RunWorkerCompletedEventHandler(tExec_WorkCompleted);
             startVerUp.IsEnabled = false;
-            obortForm.IsEnabled = true;
+            abortForm.IsEnabled = true;
             tExec.RunWorkerAsync();
         }
 
@@ -981,7 +981,7 @@ namespace talnenix.EasyTutu
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void popup1_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void mainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // The popup is closed on resize so that it does not stay where its target used to be.
             popup1.IsOpen = false;
@@ -1016,7 +1016,7 @@ namespace talnenix.EasyTutu
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void toolDirDBox_GotFocus(object sender, RoutedEventArgs e)
+        private void toolDirIB_GotFocus(object sender, RoutedEventArgs e)
         {
             popup1.IsOpen = true;
         }
@@ -1249,7 +1249,7 @@ namespace talnenix.EasyTutu
                 }
             }
             startVerUp.IsEnabled = true;
-            obortForm.IsEnabled = false;
+            abortForm.IsEnabled = false;
         }
 
         /// <summary>
@@ -1283,9 +1283,9 @@ namespace talnenix.EasyTutu
         /// <summary>
         /// キャンセルが押された時のタイミング
         /// </summary>
-        /// <param name="sndr"></param>
+        /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void tExec_CancelWk(object sndr, RoutedEventArgs e)
+        private void abortForm_Click(object sender, RoutedEventArgs e)
         {
             if (tExec.IsBusy)
             {
