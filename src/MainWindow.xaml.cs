@@ -113,7 +113,7 @@ namespace talnenix.EasyTutu
             // 修正パッチのデータは同梱していない
             originalPatches = new PatchData[0];
             updatedPatches = new PatchData[0];
-            loadRegistoryInfo();
+            loadRegistryInfo();
             checkInputInfo();
         }
 
@@ -132,7 +132,7 @@ namespace talnenix.EasyTutu
         /// <summary>
         /// レジストリからインストール先を読込む
         /// </summary>
-        protected void loadRegistoryInfo()
+        protected void loadRegistryInfo()
         {
             string buf;
 
@@ -249,14 +249,14 @@ namespace talnenix.EasyTutu
         /// <summary>
         /// マルチバイト(ShiftJIS)文字列判定
         /// </summary>
-        /// <param name="udt"></param>
+        /// <param name="text"></param>
         /// <returns></returns>
-        protected bool checkSJIS(string udt)
+        protected bool checkSJIS(string text)
         {
             // Matches any run of characters outside printable ASCII and the half-width katakana
             // range. The method returns true when no such character is present.
             Regex reg = new Regex(@"[^ -\~｡-ﾟ]+");
-            return !reg.IsMatch(udt);
+            return !reg.IsMatch(text);
         }
 
         /// <summary>
@@ -895,7 +895,7 @@ namespace talnenix.EasyTutu
             // リソースからコマンド説明ファイルを展開
             String cmdInfoTxt = string.Format(@"{0}\{1}", cachDirS, "_cmd.txt");
             // The command description file is written only once and never overwritten.
-            if (!File.Exists(cmdInfoTxt)) getResTextB("talnenix.EasyTutu.Res.cmd.txt", cmdInfoTxt);
+            if (!File.Exists(cmdInfoTxt)) writeResFile("talnenix.EasyTutu.Res.cmd.txt", cmdInfoTxt);
 
             // 非同期処理作業を開始
             tExec = new BackgroundWorker();
@@ -915,7 +915,7 @@ namespace talnenix.EasyTutu
         /// <param name="resName"></param>
         /// <param name="path"></param>
         /// <returns></returns>
-        internal bool getResTextB(string resName, string path)
+        internal bool writeResFile(string resName, string path)
         {
             Stream outStream = null;
             Assembly assembly = this.GetType().Assembly;
