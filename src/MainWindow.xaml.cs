@@ -232,8 +232,7 @@ namespace talnenix.EasyTutu
             if (!toolDir.EndsWith(@"\")) toolDir += @"\";
             // A folder that does not exist yet is accepted. So is one that holds subfolders but no
             // files directly inside it.
-            return toolDir.Length > 0 && checkSJIS(toolDir) && (!Directory.Exists(toolDir) || (Directory.Exists(toolDir) && Directory.GetFiles(toolDir).Length == 0)) ?
-                   true : false;
+            return toolDir.Length > 0 && checkSJIS(toolDir) && (!Directory.Exists(toolDir) || (Directory.Exists(toolDir) && Directory.GetFiles(toolDir).Length == 0));
         }
 
         /// <summary>
@@ -872,7 +871,6 @@ namespace talnenix.EasyTutu
         /// </summary>
         protected void startWork()
         {
-            DateTime date;
             // This cast assumes the combo box item order matches the WorkMode values, with index 1
             // meaning update.
             workMode = (WorkMode)modeCB.SelectedIndex;
@@ -882,8 +880,7 @@ namespace talnenix.EasyTutu
             cachDirS = cachDirIB.Text.Trim().EndsWith(@"\") ? cachDirIB.Text.Trim().Substring(0, cachDirIB.Text.Trim().Length - 1) : cachDirIB.Text.Trim();
             toolDirS = toolDirIB.Text.Trim().EndsWith(@"\") ? toolDirIB.Text.Trim().Substring(0, toolDirIB.Text.Trim().Length - 1) : toolDirIB.Text.Trim();
             richTextBox1.Background = (Brush)new BrushConverter().ConvertFrom("#D4FAFA");
-            date = DateTime.Now;
-            richTextBox1.AppendText(string.Format(@"//---------------------------------------------------------------------------------------------" + Environment.NewLine + @"プログラム実行日時：{0}" + Environment.NewLine, date.ToString(@"yyyy年M月d日　H時m分s秒"), WindowsIdentity.GetCurrent().Name, modeCB.Text));
+            richTextBox1.AppendText(string.Format(@"//---------------------------------------------------------------------------------------------" + Environment.NewLine + @"プログラム実行日時：{0}" + Environment.NewLine, DateTime.Now.ToString(@"yyyy年M月d日　H時m分s秒"), WindowsIdentity.GetCurrent().Name, modeCB.Text));
             richTextBox1.AppendText(string.Format(@"動作モード      ：ツツ{0}作業" + Environment.NewLine, isModeInstall ? @"起動" : @"終了"));
             if (modeCB.SelectedIndex == 1) richTextBox1.AppendText(string.Format(@"インストール先    ：{0}" + Environment.NewLine, tutuDirS));
             richTextBox1.AppendText(string.Format(@"キャッシュ格納先：{0}" + Environment.NewLine, cachDirS));
@@ -1218,7 +1215,7 @@ namespace talnenix.EasyTutu
                 richTextBox1.AppendText(Environment.NewLine + string.Format("失敗：{0}", e.Error.Message) + Environment.NewLine);
                 richTextBox1.ScrollToEnd();
             }
-            else if ((bool)e.Result == true)
+            else if ((bool)e.Result)
             {
                 startVerUp.Content = "閉じる";
                 // Clearing the selection raises SelectionChanged before isFinished is set on the
