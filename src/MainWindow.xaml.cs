@@ -272,7 +272,7 @@ namespace talnenix.EasyTutu
                 return false;
             }
             // インストール先が異常
-            if (modeCB.SelectedIndex == 1 && !getTutuInfo())
+            if (modeCB.SelectedIndex == (int)WorkMode.Update && !getTutuInfo())
             {
                 System.Windows.MessageBox.Show(this, "インストール先が設定されていないか、指定したディレクトリにツツが見つかりません。\nインストール先を変更してください。", "defaultError!", MessageBoxButton.OK, MessageBoxImage.Warning);
                 tutuDirIB.Focus();
@@ -882,7 +882,7 @@ namespace talnenix.EasyTutu
             richTextBox1.Background = (Brush)new BrushConverter().ConvertFrom("#D4FAFA");
             richTextBox1.AppendText(string.Format(@"//---------------------------------------------------------------------------------------------" + Environment.NewLine + @"プログラム実行日時：{0}" + Environment.NewLine, DateTime.Now.ToString(@"yyyy年M月d日　H時m分s秒"), WindowsIdentity.GetCurrent().Name, modeCB.Text));
             richTextBox1.AppendText(string.Format(@"動作モード      ：ツツ{0}作業" + Environment.NewLine, isModeInstall ? @"起動" : @"終了"));
-            if (modeCB.SelectedIndex == 1) richTextBox1.AppendText(string.Format(@"インストール先    ：{0}" + Environment.NewLine, tutuDirS));
+            if (modeCB.SelectedIndex == (int)WorkMode.Update) richTextBox1.AppendText(string.Format(@"インストール先    ：{0}" + Environment.NewLine, tutuDirS));
             richTextBox1.AppendText(string.Format(@"キャッシュ格納先：{0}" + Environment.NewLine, cachDirS));
             richTextBox1.AppendText(string.Format(@"作業用ツール格納先：{0}" + Environment.NewLine, toolDirS));
             // Each run starts in stop-on-error mode until the command file says false.
@@ -1079,15 +1079,15 @@ namespace talnenix.EasyTutu
         /// <param name="e"></param>
         private void modeCB_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            tutuDirSP.Visibility = modeCB.SelectedIndex == 1 ? Visibility.Visible : Visibility.Hidden;
-            license.Visibility = modeCB.SelectedIndex == 1 ? Visibility.Visible : Visibility.Hidden;
+            tutuDirSP.Visibility = modeCB.SelectedIndex == (int)WorkMode.Update ? Visibility.Visible : Visibility.Hidden;
+            license.Visibility = modeCB.SelectedIndex == (int)WorkMode.Update ? Visibility.Visible : Visibility.Hidden;
 
             // Update mode swaps rows 1 and 2 so that the install folder sits above the tool
             // folder.
-            tutuDirSP.SetValue(Grid.RowProperty, modeCB.SelectedIndex == 1 ? 1 : 2);
-            toolDirSP.SetValue(Grid.RowProperty, modeCB.SelectedIndex == 1 ? 2 : 1);
+            tutuDirSP.SetValue(Grid.RowProperty, modeCB.SelectedIndex == (int)WorkMode.Update ? 1 : 2);
+            toolDirSP.SetValue(Grid.RowProperty, modeCB.SelectedIndex == (int)WorkMode.Update ? 2 : 1);
             // ツール格納先指定フォルダ名ラベル
-            toolDirLB.Content = (modeCB.SelectedIndex == 1 ? @"キャッシュ格納先(Browsing\Cache)：" : @"キャッシュ格納先(Browsing\Cachebuilder.exe)");
+            toolDirLB.Content = (modeCB.SelectedIndex == (int)WorkMode.Update ? @"キャッシュ格納先(Browsing\Cache)：" : @"キャッシュ格納先(Browsing\Cachebuilder.exe)");
 
             // 処理完了後に動作モードが変更された場合は初期状態に戻す
             if (isFinished)
